@@ -5,17 +5,12 @@ using NationalInstruments.Skyline.Alarms.AlarmInstanceMessages;
 using NationalInstruments.Skyline.Alarms.DataObjects;
 using NationalInstruments.Skyline.Alarms.Errors;
 using NationalInstruments.Skyline.Alarms.Interfaces;
-using NationalInstruments.Skyline.Alarms.Localization;
-using NationalInstruments.Skyline.Alarms.Notifications;
-using NationalInstruments.Skyline.Alarms.Utility;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Auth;
 using NationalInstruments.Skyline.MessageBus.Errors;
 using NationalInstruments.Skyline.MessageBus.Interfaces;
-using NationalInstruments.Skyline.SkylineMessageLibrary.AlarmsMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.ConfigurationMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.HttpMessages;
-using NationalInstruments.Skyline.SkylineMessageLibrary.NotificationsMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TimerMessages;
 using NationalInstruments.Skyline.SkylineUtilities;
 using NationalInstruments.Skyline.SkylineUtilities.Http;
@@ -27,12 +22,12 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Diagnostics;
 using System.Linq;
-using System.ServiceModel;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using ALMessages = NationalInstruments.Skyline.Alarms.AlarmInstanceMessages;
+using AlarmNote = NationalInstruments.Skyline.Alarms.DataObjects.AlarmNote;
 
 namespace NationalInstruments.Skyline.Alarms
 {

@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using NationalInstruments.Skyline.Alarms.AlarmInstanceMessages;
-using NationalInstruments.Skyline.Alarms.Shared;
 using NationalInstruments.Skyline.MessageBus.Auth;
 
 namespace NationalInstruments.Skyline.Alarms

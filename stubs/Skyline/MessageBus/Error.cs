@@ -58,7 +58,8 @@ namespace NationalInstruments.Skyline.MessageBus
         public string Message => Code == null ? string.Empty
             : string.Format(CultureInfo.InvariantCulture, Code.Message ?? string.Empty, Args.Cast<object>().ToArray());
 
-        public override string ToString() => $"{Code?.Name} ({Code?.Code}): {Message}";
+        public override string ToString() => $"{Code?.Name} ({Code?.Code}): {Message}"
+            + (Code?.Message?.Contains("{0}") == false && Args.Count > 0 ? " " + string.Join(", ", Args) : string.Empty);
     }
 
     /// <summary>

@@ -79,11 +79,6 @@ namespace NationalInstruments.Skyline.Alarms.AlarmInstanceMessages
         /// </summary>
         public List<AlarmTransition> Transitions { get; set; }
 
-        /// <summary>
-        /// The number of transitions that were not kept.
-        /// </summary>
-        public int TransitionOverflowCount { get; set; }
-
         public int CurrentSeverityLevel { get; set; }
         public int HighestSeverityLevel { get; set; }
     }

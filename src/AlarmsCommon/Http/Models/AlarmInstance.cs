@@ -30,7 +30,6 @@ namespace NationalInstruments.Skyline.Alarms.Http.Models
         public List<string> NotificationStrategyIds { get; set; }
         public List<AlarmNote> Notes { get; set; }
         public List<AlarmTransition> Transitions { get; set; }
-        public int TransitionOverflowCount { get; set; }
         public int CurrentSeverityLevel { get; set; }
         public int HighestSeverityLevel { get; set; }
 
@@ -57,7 +56,6 @@ namespace NationalInstruments.Skyline.Alarms.Http.Models
             NotificationStrategyIds = instance.NotificationStrategyIds;
             Notes = instance.Notes;
             Transitions = instance.Transitions?.Select(t => new AlarmTransition(t)).ToList();
-            TransitionOverflowCount = instance.TransitionOverflowCount;
             CurrentSeverityLevel = instance.CurrentSeverityLevel;
             HighestSeverityLevel = instance.HighestSeverityLevel;
         }

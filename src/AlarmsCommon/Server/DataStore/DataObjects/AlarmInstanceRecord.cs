@@ -119,7 +119,6 @@ namespace NationalInstruments.Skyline.Alarms.DataObjects
                 NotificationStrategyIds = NotificationStrategyIds,
                 Notes = Notes?.Select(n => n.ToAlarmNote()).ToList(),
                 Transitions = transitions,
-                TransitionOverflowCount = TransitionCount - transitions.Count,
                 CurrentSeverityLevel = CurrentSeverityLevel,
                 HighestSeverityLevel = HighestSeverityLevel
             };

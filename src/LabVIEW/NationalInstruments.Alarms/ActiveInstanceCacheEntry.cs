@@ -66,6 +66,7 @@ namespace NationalInstruments.Skyline.Alarms
 			}
 			OccurredAt = record.OccurredAt;
 			DisplayName = record.DisplayName;
+			HighestSeverityLevel = record.HighestSeverityLevel;
 		}
 		
 		public ActiveInstanceCacheEntry(string instanceId, AlarmIdInWorkspace alarmId, bool clear, bool acknowledged,

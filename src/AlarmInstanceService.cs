@@ -658,9 +658,9 @@ namespace NationalInstruments.Skyline.Alarms
             if (disposing && !this._disposed)
             {
                 _createOrUpdateQueue.Complete();
-                _consumer.Complete();
-
                 _createOrUpdateQueue.Completion.Wait();
+
+                _consumer.Complete();
                 _consumer.Completion.Wait();
 
                 _cancellation.Cancel();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using MongoDB.Bson;
+using MongoDB.Driver;
 using NationalInstruments.Skyline.Alarms.AlarmInstanceMessages;
 using NationalInstruments.Skyline.Alarms.Errors;
 using NationalInstruments.Skyline.MessageBus;
@@ -102,7 +103,7 @@ namespace AlarmInstanceService.Tests
         }
 
         /// <summary>
-        /// Expiration removes inactive instances older than the retention (30 days), except permanent ones.
+        /// Expiration removes instances inactive for longer than the retention (30 days), except permanent ones.
         /// </summary>
         [Theory]
         [InlineData("request", true)]
@@ -119,8 +120,12 @@ namespace AlarmInstanceService.Tests
             Acknowledge(permanentAlarm, true);
             var oldActive = Set(NewId("active"), 2, longAgo);
             var recentAlarm = NewId("recent");
-            var recentInactive = Set(recentAlarm);
+            var recentInactive = Set(recentAlarm, 2, longAgo);
             Acknowledge(recentAlarm, true);
+            // the retention counts from the last update: the old and permanent instances went inactive long ago
+            Fixture.Mongo.GetDatabase("nialarms").GetCollection<BsonDocument>("instances").UpdateMany(
+                Builders<BsonDocument>.Filter.In("_id", new[] { ObjectId.Parse(oldInactive), ObjectId.Parse(permanent) }),
+                Builders<BsonDocument>.Update.Set("UpdatedAt", longAgo));
 
             GenericMessage response = trigger == "request"
                 ? Bus<AlarmInstanceTriggerInstanceExpirationResponse>(new AlarmInstanceTriggerInstanceExpirationRequest())

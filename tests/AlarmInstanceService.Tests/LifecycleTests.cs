@@ -53,6 +53,34 @@ namespace AlarmInstanceService.Tests
             Assert.Equal(new[] { 1, 2, 3 }, versions.Select(v => v["Version"].AsInt32));
         }
 
+        /// <summary>
+        /// Disposing the service while create-or-update requests stream in: it must return (the race is tried a few times).
+        /// </summary>
+        [Fact]
+        public void Dispose_WhileCreateOrUpdatesAreQueued_Returns()
+        {
+            for (var attempt = 0; attempt < 10; attempt++)
+            {
+                var service = new AlarmService(new ManualResetEvent(false));
+                for (var i = 0; i < 50; i++)
+                {
+                    var request = new AlarmInstanceCreateOrUpdateRequest(new AlarmTransition { TransitionType = AlarmTransitionType.Set, OccurredAt = At(1) },
+                        NewId(), null, null, null, null, null, null, null, null, null, null);
+                    request.Header.ApiKey = Admin;
+                    MessageService.Default.Publish(request);
+                }
+
+                var returned = System.Threading.Tasks.Task.Run(service.Dispose).Wait(TimeSpan.FromSeconds(20));
+
+                if (!returned)
+                {
+                    // a service whose Dispose hangs keeps its bus subscriptions: a newer service takes them over
+                    Fixture.Restart();
+                }
+                Assert.True(returned, "Dispose did not return.");
+            }
+        }
+
         private static NotificationApplyNotificationStrategiesRequest[] Notifications(string strategy)
         {
             lock (NotificationService.ReceivedRequests)

@@ -794,7 +794,7 @@ namespace NationalInstruments.Skyline.Alarms
         public Error ExpireInstances()
         {
             var inactiveRecords = Builders<AlarmInstanceRecord>.Filter.Eq(t => t.Active, false);
-            var olderThanRetentionRecords = Builders<AlarmInstanceRecord>.Filter.Lt(t => t.OccurredAt, DateTime.UtcNow.AddDays(-_inactiveInstanceRetentionDays));
+            var olderThanRetentionRecords = Builders<AlarmInstanceRecord>.Filter.Lt(t => t.UpdatedAt, DateTime.UtcNow.AddDays(-_inactiveInstanceRetentionDays));
             var notPermanentRecords = Builders<AlarmInstanceRecord>.Filter.Where(t => !t.Keywords.Contains("nialarminstancePermanent"));
 
             _readerWriterLock.EnterWriteLock();
@@ -1204,7 +1204,8 @@ namespace NationalInstruments.Skyline.Alarms
 
             if (forcingClear)
             {
-                updates.Add(Builders<AlarmInstanceRecord>.Update.Push(MongoTransitions, forcedClearTransition));
+                updates.Add(Builders<AlarmInstanceRecord>.Update.PushEach(MongoTransitions, new[] { forcedClearTransition }, NumberOfPersistedTransitions - 1,
+                    sort: Builders<DataObjects.AlarmTransition>.Sort.Descending(MongoOccurredAt)));
                 updates.Add(Builders<AlarmInstanceRecord>.Update.Set(t => t.Clear, true));
                 updates.Add(Builders<AlarmInstanceRecord>.Update.Inc(MongoTransitionCount, 1));
                 updates.Add(Builders<AlarmInstanceRecord>.Update.Set(t => t.CurrentSeverityLevel, AlarmConstants.ClearSeverityLevel));

@@ -133,7 +133,7 @@ namespace NationalInstruments.Skyline.Alarms
         public Error ExpireInstances()
         {
             return DeleteMany(Filter.Eq(r => r.Active, false)
-                & Filter.Lt(r => r.OccurredAt, DateTime.UtcNow - _inactiveInstanceRetention)
+                & Filter.Lt(r => r.UpdatedAt, DateTime.UtcNow - _inactiveInstanceRetention)
                 & Filter.AnyNe(r => r.Keywords, AlarmInstanceService.ExpirationExemptionKeyword));
         }
 

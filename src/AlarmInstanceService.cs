@@ -308,6 +308,13 @@ namespace NationalInstruments.Skyline.Alarms
         private void HandleGet(GenericMessage generic)
         {
             AlarmInstanceGetRequest request = generic.ToAlarmInstanceGetRequest();
+            if (request == null)
+            {
+                TraceLogger.Error("Received request that could not be converted to AlarmInstanceGetRequest.  Message contents may be in incorrect format.");
+                PublishResponse(new AlarmInstanceGetResponse(generic, new Error(SkylineErrorCodes.InternalServiceError)));
+                return;
+            }
+
             AlarmInstanceGetResponse response = _alarmStore.Get(request, request.AuthResult, request.Header.ApiKey);
             PublishResponse(response);
         }
@@ -315,6 +322,13 @@ namespace NationalInstruments.Skyline.Alarms
         private void HandleAddNotes(GenericMessage generic)
         {
             AlarmInstanceAddNotesRequest request = generic.ToAlarmInstanceAddNotesRequest();
+            if (request == null)
+            {
+                TraceLogger.Error("Received request that could not be converted to AlarmInstanceAddNotesRequest.  Message contents may be in incorrect format.");
+                PublishResponse(new AlarmInstanceAddNotesResponse(generic, new Error(SkylineErrorCodes.InternalServiceError)));
+                return;
+            }
+
             AlarmInstanceAddNotesResponse response = _alarmStore.AddNotes(request, request.AuthResult);
             PublishResponse(response);
         }
@@ -364,6 +378,13 @@ namespace NationalInstruments.Skyline.Alarms
         private void HandleDeleteByInstanceId(GenericMessage generic)
         {
             AlarmInstanceDeleteByInstanceIdRequest request = generic.ToAlarmInstanceDeleteByInstanceIdRequest();
+            if (request == null)
+            {
+                TraceLogger.Error("Received request that could not be converted to AlarmInstanceDeleteByInstanceIdRequest.  Message contents may be in incorrect format.");
+                PublishResponse(new AlarmInstanceDeleteByInstanceIdResponse(generic, new Error(SkylineErrorCodes.InternalServiceError)));
+                return;
+            }
+
             var response = _alarmStore.DeleteByInstanceId(request, request.AuthResult);
             PublishResponse(response.HasError
                 ? new AlarmInstanceDeleteByInstanceIdResponse(request, response.Error)

@@ -63,21 +63,32 @@ return 0;
 
 static void Serve(HttpListenerContext context)
 {
-    var request = new HttpRequest
+    try
     {
-        Method = Enum.Parse<HttpMethod>(context.Request.HttpMethod, true),
-        Uri = context.Request.Url.PathAndQuery.TrimStart('/'),
-        Headers = context.Request.Headers.AllKeys.ToDictionary(k => k, k => context.Request.Headers[k]),
-        Body = new StreamReader(context.Request.InputStream).ReadToEnd()
-    };
-    request.Header.ApiKey = context.Request.Headers["x-ni-api-key"];
-    var response = MessageService.Default.Request(request, TimeSpan.FromSeconds(30))?.ToMessage<HttpResponse>();
-    context.Response.StatusCode = (int)(response?.StatusCode ?? HttpStatusCode.GatewayTimeout);
-    foreach (var header in response?.Headers ?? new Dictionary<string, string>())
-    {
-        context.Response.Headers[header.Key] = header.Value;
+        var request = new HttpRequest
+        {
+            Method = Enum.Parse<HttpMethod>(context.Request.HttpMethod, true),
+            Uri = context.Request.Url.PathAndQuery.TrimStart('/'),
+            Headers = context.Request.Headers.AllKeys.ToDictionary(k => k, k => context.Request.Headers[k]),
+            Body = new StreamReader(context.Request.InputStream).ReadToEnd()
+        };
+        request.Header.ApiKey = context.Request.Headers["x-ni-api-key"];
+        var response = MessageService.Default.Request(request, TimeSpan.FromSeconds(30))?.ToMessage<HttpResponse>();
+        context.Response.StatusCode = (int)(response?.StatusCode ?? HttpStatusCode.GatewayTimeout);
+        foreach (var header in response?.Headers ?? new Dictionary<string, string>())
+        {
+            context.Response.Headers[header.Key] = header.Value;
+        }
+        var body = Encoding.UTF8.GetBytes(response?.Body ?? string.Empty);
+        context.Response.OutputStream.Write(body);
     }
-    var body = Encoding.UTF8.GetBytes(response?.Body ?? string.Empty);
-    context.Response.OutputStream.Write(body);
-    context.Response.Close();
+    catch (Exception ex)
+    {
+        Console.Error.WriteLine($"Could not serve {context.Request.HttpMethod} {context.Request.Url}: {ex.Message}");
+        context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
+    }
+    finally
+    {
+        context.Response.Close();
+    }
 }

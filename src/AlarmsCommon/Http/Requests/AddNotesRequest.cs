@@ -19,6 +19,7 @@ namespace NationalInstruments.Skyline.Alarms.Http.Requests
         {
             foreach (var note in Notes)
             {
+                note.Note = note.Note ?? string.Empty;
                 note.User = user;
             }
             return new AlarmInstanceAddNotesRequest(instanceId, Notes.Select(t => t.ToAlarmNote()).ToList());

@@ -662,7 +662,7 @@ namespace NationalInstruments.Skyline.Alarms
                 {
                     if (!string.IsNullOrEmpty(note?.User))
                     {
-                        return new Error(ErrorCodes.AlarmInstanceUserIsReadyOnly);
+                        return new Error(ErrorCodes.AlarmInstanceUserIsReadOnly);
                     }
                 }
             }

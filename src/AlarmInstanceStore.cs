@@ -726,7 +726,7 @@ namespace NationalInstruments.Skyline.Alarms
             if (!substitutionProperties.ContainsKey("alarm_occurred_at"))
             {
                 substitutionProperties.Add("alarm_occurred_at",
-                    NotificationFieldFormatter.ToLocalDataTimeString(
+                    NotificationFieldFormatter.ToLocalDateTimeString(
                         cacheEntry.OccurredAt, CultureInfo.CurrentCulture, TimeZoneInfo.Local));
             }
             if (!substitutionProperties.ContainsKey("alarm_severity"))

@@ -119,8 +119,8 @@ namespace NationalInstruments.Skyline.Alarms
             _instanceCollection.UpdateMany(filterClearTrue, Builders<BsonDocument>.Update.Combine(warningUpdate, inactiveUpdate));
 
             var filterClearFalse = Builders<BsonDocument>.Filter.Eq("Clear", false);
-            var warningUpdate2 = Builders<BsonDocument>.Update.Set("CurrentSeverityLevel", 2);
-            _instanceCollection.UpdateMany(filterClearFalse, Builders<BsonDocument>.Update.Combine(warningUpdate, warningUpdate2));
+            var activeUpdate = Builders<BsonDocument>.Update.Set("CurrentSeverityLevel", 2);
+            _instanceCollection.UpdateMany(filterClearFalse, Builders<BsonDocument>.Update.Combine(warningUpdate, activeUpdate));
 
             return 2;
         }

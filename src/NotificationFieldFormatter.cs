@@ -5,7 +5,7 @@ namespace NationalInstruments.Skyline.Alarms
 {
 	internal static class NotificationFieldFormatter
 	{
-		public static string ToLocalDataTimeString(DateTime dateTime,CultureInfo culture, TimeZoneInfo localTimeZone)
+		public static string ToLocalDateTimeString(DateTime dateTime,CultureInfo culture, TimeZoneInfo localTimeZone)
 		{
 			var dateTimeString = ConvertToLocalTime(dateTime, localTimeZone).ToString("F", culture);
 			var timeZoneName = GetTimeZoneName(dateTime, localTimeZone);

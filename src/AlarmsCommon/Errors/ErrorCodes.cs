@@ -20,7 +20,7 @@ namespace NationalInstruments.Skyline.Alarms.Errors
         public static readonly ErrorCode MissingAlarmTransition = new ErrorCode("Alarms.MissingTransition", -251509, HttpStatusCode.BadRequest, "The request has no transition.");
         public static readonly ErrorCode AlarmInstanceEmptyFilterField = new ErrorCode("Alarms.EmptyFilterField", -251510, HttpStatusCode.BadRequest, "The filter field '{0}' must not be empty.");
         public static readonly ErrorCode AlarmInstanceNullFilterField = new ErrorCode("Alarms.NullFilterField", -251511, HttpStatusCode.BadRequest, "The filter field '{0}' must not be null.");
-        public static readonly ErrorCode AlarmInstanceUserIsReadyOnly = new ErrorCode("Alarms.NoteUserIsReadOnly", -251512, HttpStatusCode.BadRequest, "The user of a note is read-only: it is set to the requesting user.");
+        public static readonly ErrorCode AlarmInstanceUserIsReadOnly = new ErrorCode("Alarms.NoteUserIsReadOnly", -251512, HttpStatusCode.BadRequest, "The user of a note is read-only: it is set to the requesting user.");
         public static readonly ErrorCode AlarmInstanceInstanceNotFound = new ErrorCode("Alarms.InstanceNotFound", -251513, HttpStatusCode.NotFound, "The alarm instance '{0}' was not found.");
         public static readonly ErrorCode AlarmInstanceNoActiveInstanceExists = new ErrorCode("Alarms.NoActiveInstance", -251514, HttpStatusCode.NotFound, "The alarm has no active instance.");
     }

@@ -357,7 +357,7 @@ namespace NationalInstruments.Skyline.Alarms
                 {
                     Builders<AlarmInstanceRecord>.Update.Inc(MongoTransitionCount, 1),
                     Builders<AlarmInstanceRecord>.Update.Set(t => t.Clear, transition.TransitionType == AlarmInstanceMessages.AlarmTransitionType.Clear),
-                    BuilderAlarmInstanceTransitionPush(transition),
+                    BuildAlarmInstanceTransitionPush(transition),
                     Builders<AlarmInstanceRecord>.Update.Set(MongoActive, active),
                     Builders<AlarmInstanceRecord>.Update.Set(t => t.CurrentSeverityLevel, transition.SeverityLevel),
                     Builders<AlarmInstanceRecord>.Update.Max(t => t.HighestSeverityLevel, transition.SeverityLevel),
@@ -381,7 +381,7 @@ namespace NationalInstruments.Skyline.Alarms
             return Builders<AlarmInstanceRecord>.Update.Combine(toUpdate).AddTimestampUpdate();
         }
 
-        private static UpdateDefinition<AlarmInstanceRecord> BuilderAlarmInstanceTransitionPush(AlarmInstanceMessages.AlarmTransition transition)
+        private static UpdateDefinition<AlarmInstanceRecord> BuildAlarmInstanceTransitionPush(AlarmInstanceMessages.AlarmTransition transition)
         {
             var maxTransitions =  NumberOfPersistedTransitions - 1;
 
@@ -1021,16 +1021,16 @@ namespace NationalInstruments.Skyline.Alarms
             return new ResultTuple<FilterDefinition<AlarmInstanceRecord>>(filter);
         }
 
-        private static ResultTuple<FilterDefinition<AlarmInstanceRecord>> BuildSubQueryFilter(FilterDefinition<AlarmInstanceRecord> masterFilter, List<FilterDefinition> subQuerys)
+        private static ResultTuple<FilterDefinition<AlarmInstanceRecord>> BuildSubQueryFilter(FilterDefinition<AlarmInstanceRecord> masterFilter, List<FilterDefinition> subQueries)
         {
-            if (subQuerys == null || !subQuerys.Any())
+            if (subQueries == null || !subQueries.Any())
             {
                 return new ResultTuple<FilterDefinition<AlarmInstanceRecord>>(masterFilter);
             }
 
             var subQueryFilters = new List<FilterDefinition<AlarmInstanceRecord>>();
 
-            foreach (var subQuery in subQuerys)
+            foreach (var subQuery in subQueries)
             {
                 var subQueryFilterResult = BuildMongoFilter(subQuery);
 

@@ -1,6 +1,7 @@
 using MongoDB.Driver;
 using MongoDB.Driver.Core.Events;
 using Newtonsoft.Json;
+using NationalInstruments.Internal;
 using NationalInstruments.Skyline.Alarms.AlarmInstanceMessages;
 using NationalInstruments.Skyline.Alarms.DataObjects;
 using NationalInstruments.Skyline.Alarms.Errors;
@@ -429,7 +430,7 @@ namespace NationalInstruments.Skyline.Alarms
         {
             var rootResponse = new RootEndpointResponse
             {
-                Version = "23.5.1.49187",
+                Version = NIAssemblyInfo.FileVersion,
                 VersionDictionary = new Dictionary<string, object>
                 {
                     { "v1", new Http.V1Operations() }

@@ -205,7 +205,7 @@ namespace NationalInstruments.Skyline.Alarms
                     };
                     foreach (var id in notFoundList)
                     {
-                        httpError.AddInnerError(new Error(ErrorCodes.AlarmInstanceInstanceNotFound, id), "instanceId", id);
+                        httpError.AddInnerError(new Error(ErrorCodes.AlarmInstanceInstanceNotFound, id), InternalAlarmConstants.InstanceIdResourceType, id);
                     }
                 }
 
@@ -236,7 +236,7 @@ namespace NationalInstruments.Skyline.Alarms
                             httpError = new HttpError(new Error(SkylineErrorCodes.OneOrMoreErrorsOccurred));
                             failedList = new List<string>();
                         }
-                        httpError.AddInnerError(error, "instanceId", cacheEntry.InstanceId);
+                        httpError.AddInnerError(error, InternalAlarmConstants.InstanceIdResourceType, cacheEntry.InstanceId);
                         failedList.Add(cacheEntry.InstanceId);
                     }
                 }
@@ -475,7 +475,7 @@ namespace NationalInstruments.Skyline.Alarms
                             httpError = new HttpError(new Error(SkylineErrorCodes.OneOrMoreErrorsOccurred));
                             failedList = new List<string>();
                         }
-                        httpError.AddInnerError(error, "instanceId", instanceId);
+                        httpError.AddInnerError(error, InternalAlarmConstants.InstanceIdResourceType, instanceId);
                         failedList.Add(instanceId);
                     }
                 }
@@ -692,7 +692,7 @@ namespace NationalInstruments.Skyline.Alarms
             //only add these if not already contained in the property list yet.
             if (!substitutionProperties.ContainsKey("minionId"))
             {
-                substitutionProperties.Add("minionId", global::NationalInstruments.Skyline.SkylineUtilities.TagPathUtilities.GetMinionIdFromTagPath(channel));
+                substitutionProperties.Add("minionId", TagPathUtilities.GetMinionIdFromTagPath(channel));
             }
             if (!substitutionProperties.ContainsKey("server_url"))
             {

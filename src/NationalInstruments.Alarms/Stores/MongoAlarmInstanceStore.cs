@@ -102,7 +102,7 @@ namespace NationalInstruments.Skyline.Alarms
 
         public Error TrySetConfiguration(List<SectionKeyValues> sections)
         {
-            var mongoConfigSection = ConfigurationManagerService.GetSection(sections, "AlarmInstance");
+            var mongoConfigSection = ConfigurationManagerService.GetSection(sections, AlarmInstanceService.Name);
             if (mongoConfigSection == null)
             {
                 _traceLogger.Error("Alarm Instance Configuration Missing. Please check AlarmInstance.json in Config directory");
@@ -795,7 +795,7 @@ namespace NationalInstruments.Skyline.Alarms
         {
             var inactiveRecords = Builders<AlarmInstanceRecord>.Filter.Eq(t => t.Active, false);
             var olderThanRetentionRecords = Builders<AlarmInstanceRecord>.Filter.Lt(t => t.UpdatedAt, DateTime.UtcNow.AddDays(-_inactiveInstanceRetentionDays));
-            var notPermanentRecords = Builders<AlarmInstanceRecord>.Filter.Where(t => !t.Keywords.Contains("nialarminstancePermanent"));
+            var notPermanentRecords = Builders<AlarmInstanceRecord>.Filter.Where(t => !t.Keywords.Contains(AlarmInstanceService.ExpirationExemptionKeyword));
 
             _readerWriterLock.EnterWriteLock();
 
